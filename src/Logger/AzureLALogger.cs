@@ -216,7 +216,6 @@ namespace Lib_Shared.Logger
                 {
                     await HttpUpload(data).ConfigureAwait(false);
                     sendSucceded = true;
-                    _inProgressCount = 0;
                 }
                 catch (RequestFailedException ex)
                 {
@@ -239,6 +238,7 @@ namespace Lib_Shared.Logger
             {
                 events.ForEach(e => _poisonQueue.Enqueue(e));
             }
+            _inProgressCount = 0;
             _isError = !sendSucceded;
         }
 
