@@ -132,7 +132,7 @@ WHERE StoreId = @storeId AND CacheTypeId = @cacheTypeId";
         {
             // When a row is more than an hour old, it is refreshed instead of inserted. A row
             // younger than an hour falls through to the insert, and the duplicate-key error that
-            // follows is swallowed by PostCacheUpdateRequest.
+            // follows is swallowed here.
             if (ExpiredCacheEntryExists(storeId, cacheType))
             {
                 UpdateCacheEntryCreationTime(storeId, cacheType);
@@ -154,7 +154,15 @@ VALUES (@storeId, @cacheTypeId, @creationDate)";
                     cmd.Parameters.AddWithValue("@creationDate", dt);
 
                     cn.Open();
-                    cmd.ExecuteNonQuery();
+                    try
+                    {
+                        cmd.ExecuteNonQuery();
+                    }
+                    catch (SqlException ex) when (ex.Number == 2601 || ex.Number == 2627)
+                    {
+                        // The row for this store and cache type is already there, which is the
+                        // end result wanted, so the request still goes on to be recorded and posted.
+                    }
                 }
             }
         }

@@ -220,7 +220,7 @@ namespace Lib_Shared.Logger
                 catch (RequestFailedException ex)
                 {
                     // Only a 401 forces a new credential. Other statuses reuse the cached one.
-                    var unauthorized = ex.GetRawResponse().Status == 401;
+                    var unauthorized = ex.Status == 401;
                     GetCredential(unauthorized); //renew credential if unauthorized
                     Thread.Sleep(2000 * tryCnt);
                     tryCnt++;
@@ -234,11 +234,11 @@ namespace Lib_Shared.Logger
                 break;
             }
 
+            _inProgressCount = 0;
             if (!sendSucceded)
             {
                 events.ForEach(e => _poisonQueue.Enqueue(e));
             }
-            _inProgressCount = 0;
             _isError = !sendSucceded;
         }
 

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Azure;
 using Lib_Shared.Logger;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -60,20 +61,23 @@ namespace Lib_Shared.Tests
 
         private class FakeUploadLogger : AzureLALogger
         {
-            public volatile bool Fail = true;
+            public volatile Exception? Failure = new IOException("upload failed");
             public int Tries;
             public readonly List<List<string>> Sent = new();
 
-            public FakeUploadLogger() : base(new AzureLALoggerProvider(Options.Create(new AzureLALoggerOptions())))
+            public FakeUploadLogger() : base(new AzureLALoggerProvider(Options.Create(new AzureLALoggerOptions
+            {
+                TenantId = "tenant", ClientId = "client", ClientSecret = "secret"
+            })))
             {
             }
 
             protected override Task HttpUpload(BinaryData data)
             {
                 Interlocked.Increment(ref Tries);
-                if (Fail)
+                if (Failure != null)
                 {
-                    throw new IOException("upload failed");
+                    throw Failure;
                 }
                 lock (Sent)
                 {
@@ -99,12 +103,26 @@ namespace Lib_Shared.Tests
             // 100 entries in the poison queue, 50 in the current one.
             Assert.Equal(150, logger.QueueSize);
 
-            logger.Fail = false;
+            logger.Failure = null;
             await WaitFor(() => logger.QueueSize == 0, 15);
 
             Assert.Equal(2, logger.Sent.Count);
             Assert.Equal(Enumerable.Range(0, 100).Select(i => i.ToString()), logger.Sent[0]);
             Assert.Equal(Enumerable.Range(100, 50).Select(i => i.ToString()), logger.Sent[1]);
+        }
+
+        [Fact]
+        public async Task A_transport_error_with_no_response_is_retried()
+        {
+            using var logger = new FakeUploadLogger { Failure = new RequestFailedException("Connection reset") };
+            logger.LogWarning("sent on the second try");
+            await WaitFor(() => logger.Tries == 1, 15);
+            logger.Failure = null;
+
+            await WaitFor(() => logger.QueueSize == 0, 15);
+
+            Assert.Equal(2, logger.Tries);
+            Assert.Equal(new[] { "sent on the second try" }, Assert.Single(logger.Sent));
         }
     }
 }

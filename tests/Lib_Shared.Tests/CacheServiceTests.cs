@@ -50,7 +50,7 @@ namespace Lib_Shared.Tests
         }
 
         [Fact]
-        public void A_repeat_within_the_hour_is_dropped_and_an_expired_entry_is_refreshed()
+        public void A_repeat_within_the_hour_keeps_one_queue_row_and_an_expired_entry_is_refreshed()
         {
             var storeId = Random.Shared.Next();
             var service = new CacheService(Settings.Sql, Settings.Storage);
@@ -59,8 +59,8 @@ namespace Lib_Shared.Tests
             service.PostCacheUpdateRequest(storeId, StoreEventType.MenuItemChanged, UpdatedObject.Item);
 
             Assert.Single(QueueRows(storeId));
-            Assert.Single(RequestRows(storeId));
-            Assert.Single(Settings.PeekMessages("createcache", "StoreId", storeId));
+            Assert.Equal(2, RequestRows(storeId).Count);
+            Assert.Equal(2, Settings.PeekMessages("createcache", "StoreId", storeId).Count);
 
             var old = DateTime.UtcNow.AddMinutes(-61);
             using (var cn = new SqlConnection(Settings.Sql))
@@ -75,8 +75,8 @@ namespace Lib_Shared.Tests
             service.PostCacheUpdateRequest(storeId, StoreEventType.MenuItemChanged, UpdatedObject.Item);
 
             Assert.True(Assert.Single(QueueRows(storeId)) > old.AddMinutes(60));
-            Assert.Equal(2, RequestRows(storeId).Count);
-            Assert.Equal(2, Settings.PeekMessages("createcache", "StoreId", storeId).Count);
+            Assert.Equal(3, RequestRows(storeId).Count);
+            Assert.Equal(3, Settings.PeekMessages("createcache", "StoreId", storeId).Count);
         }
     }
 }
