@@ -95,7 +95,7 @@ AND CreationDate <= @creationDate";
 
                     // COUNT returns an int in SQL Server, so the cast holds. With no matching rows
                     // it returns 0 and the method gives false.
-                    toReturn = (int)dr.GetValue(0) > 0 ? true : false;
+                    toReturn = (int)dr.GetValue(0) > 0;
                 }
 
             }
