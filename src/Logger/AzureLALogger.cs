@@ -143,7 +143,6 @@ namespace Lib_Shared.Logger
             {
                 // we will try remove poison queue first
                 var removed = false;
-                AzureLALogEntry? _;
                 if (!_poisonQueue.IsEmpty)
                 {
                     removed = _poisonQueue.TryDequeue(out _);
