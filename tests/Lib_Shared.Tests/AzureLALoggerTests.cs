@@ -74,10 +74,13 @@ namespace Lib_Shared.Tests
 
             protected override Task HttpUpload(BinaryData data)
             {
+                // Read before Tries counts this try, so a test that waits on Tries and then clears
+                // Failure cannot change the outcome of the try it saw.
+                var failure = Failure;
                 Interlocked.Increment(ref Tries);
-                if (Failure != null)
+                if (failure != null)
                 {
-                    throw Failure;
+                    throw failure;
                 }
                 lock (Sent)
                 {
